@@ -816,9 +816,9 @@ namespace FFMetrics
             FileItem file = VM.FileGet(fileIndex);
             string value = file.ValueGet(metricIndex);
 
-            // A file that already has a non-error value is not recalculated. A value of ERROR, or
-            // an empty one, is retried.
-            if (!string.IsNullOrEmpty(value) && value != "ERROR")
+            // A file that already has a non-error value is not recalculated. An error value
+            // ("ERROR:" and the message), or an empty one, is retried.
+            if (!string.IsNullOrEmpty(value) && !value.StartsWith("ERROR"))
             {
                 ExecBW_ReportProgress(metricIndex, fileIndex, BW_Action.FILE_FINISHED);
                 return BW_Status.SKIPPED;
@@ -1349,6 +1349,7 @@ namespace FFMetrics
         // Window event handlers
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            new PlotsWindow { Owner = this, DataContext = VM };
             // Probing the external encoder and the VMAF models happens off the UI thread. Anything
             // that touches bound collections is marshalled back through Dispatcher.Invoke.
             Task.Run(() =>
@@ -1519,7 +1520,7 @@ namespace FFMetrics
                 }
 
                 Fields.Add(file.MediaInfo?.Video0?.ToString((VideoStreamToStringMode?)null));
-                Fields.Add(file.MediaInfo?.BitRate.Value.ToString());
+                Fields.Add(file.MediaInfo?.BitRate?.Value.ToString());
                 Fields.Add(file.FS);
 
                 if (withVersions)

@@ -1,0 +1,24 @@
+namespace FFMetrics
+{
+    public class MetricSSIM : Metric
+    {
+        public MetricSSIM(MetricParams metricParams) : base("SSIM", Metric.ParamsBuild(metricParams, DefaultParamsGet()))
+        {
+        }
+
+        private static MetricParams DefaultParamsGet()
+        {
+            return new MetricParams()
+            {
+                Filter = "ssim=stats_file=-",
+                LAVFI = "[0:v]{{main-trim}},{{main-settb}},{{main-setpts}},{{main-scale}},{{main-setrange}},{{main-format}}[main];[1:v]{{ref-trim}},{{ref-settb}},{{ref-setpts}},{{ref-setrange}},{{ref-format}}[ref];[main][ref]{{filter}}",
+                ValueKey = "All", // from the summary line on stderr
+                FrameNoKey = "n",
+                FrameValueKey = "All",
+                FrameMinValue = 0.0,
+                FrameMaxValue = 1.0,
+                FrameFirstIndex = 1,
+            };
+        }
+    }
+}
