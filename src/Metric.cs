@@ -13,6 +13,12 @@ namespace FFMetrics
     /// </summary>
     public abstract class Metric : Bindable
     {
+        /// <summary>
+        /// The filter graph of PSNR and SSIM: distorted [0:v] as main and the reference [1:v] as
+        /// ref, each through its per-file pieces, into {{filter}}.
+        /// </summary>
+        protected const string DefaultLAVFI = "[0:v]{{main-trim}},{{main-settb}},{{main-setpts}},{{main-scale}},{{main-setrange}},{{main-format}}[main];[1:v]{{ref-trim}},{{ref-settb}},{{ref-setpts}},{{ref-setrange}},{{ref-format}}[ref];[main][ref]{{filter}}";
+
         private static readonly Regex PairRegex = new Regex(@"(\w+):\s*([^\s(]+)", RegexOptions.Compiled);
 
         public string Name { get; private set; }

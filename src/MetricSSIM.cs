@@ -11,7 +11,7 @@ namespace FFMetrics
             return new MetricParams()
             {
                 Filter = "ssim=stats_file=-",
-                LAVFI = "[0:v]{{main-trim}},{{main-settb}},{{main-setpts}},{{main-scale}},{{main-setrange}},{{main-format}}[main];[1:v]{{ref-trim}},{{ref-settb}},{{ref-setpts}},{{ref-setrange}},{{ref-format}}[ref];[main][ref]{{filter}}",
+                LAVFI = DefaultLAVFI,
                 ValueKey = "All", // from the summary line on stderr
                 FrameNoKey = "n",
                 FrameValueKey = "All",
