@@ -6,24 +6,24 @@ namespace FFMetrics
     public static class Json
     {
         /// <summary>
-        /// The file's object, or default when it is missing or does not parse.
+        /// The file's object; a file that is missing or does not parse throws.
         /// </summary>
         public static T FileRead<T>(string fs)
         {
-            try
-            {
-                return JsonConvert.DeserializeObject<T>(File.ReadAllText(fs));
-            }
-            catch (System.Exception e)
-            {
-                Log.Write(LogLevel.DEBUG, "Json.FileRead: " + fs, e.Message);
-                return default(T);
-            }
+            return JsonConvert.DeserializeObject<T>(File.ReadAllText(fs));
         }
 
         public static bool IsValid<T>(string fs)
         {
-            return FileRead<T>(fs) != null;
+            try
+            {
+                return FileRead<T>(fs) != null;
+            }
+            catch (System.Exception e)
+            {
+                Log.Write(LogLevel.DEBUG, "Json.IsValid: " + fs, e.Message);
+                return false;
+            }
         }
 
         public static void FileWrite(string fs, object obj)

@@ -18,25 +18,53 @@ namespace FFMetrics
     }
 
     /// <summary>
-    /// The program log. Writes before Init go nowhere; writes after Close reopen the file.
+    /// The program log. Writes while Init has given no logger are kept and written through the
+    /// logger that Init receives, at its level; writes after Close reopen the file.
     /// </summary>
     public static class Log
     {
         private static Logger Logger;
         private static string Executable;
         private static bool LogCommands;
+        private static readonly List<Tuple<LogLevel, string[]>> Pending = new List<Tuple<LogLevel, string[]>>();
 
         public static void Init(Logger logger, string executable, bool logCommands)
         {
             Logger?.Close();
             Executable = executable;
             LogCommands = logCommands;
-            Logger = logger;
+            lock (Pending)
+            {
+                Logger = logger;
+                if (logger != null)
+                {
+                    Pending.ForEach(line => logger.Write(line.Item1, line.Item2));
+                    Pending.Clear();
+                }
+            }
         }
 
         public static void Write(LogLevel level, params string[] parts)
         {
-            Logger?.Write(level, parts);
+            lock (Pending)
+            {
+                if (Logger == null)
+                {
+                    Pending.Add(Tuple.Create(level, parts));
+                }
+                else
+                {
+                    Logger.Write(level, parts);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Whether the logger is the program log's own, which cannot report its own errors.
+        /// </summary>
+        internal static bool IsOwn(Logger logger)
+        {
+            return logger == Logger;
         }
 
         /// <summary>
@@ -67,6 +95,7 @@ namespace FFMetrics
         private readonly bool Decorate;
         private bool Append;
         private bool IsHeaderWritten;
+        private bool IsErrorLogged;
         private StreamWriter Writer;
 
         public Logger(LogLevel level, string fs, bool append, bool decorate = false)
@@ -160,7 +189,8 @@ namespace FFMetrics
 
         /// <summary>
         /// Writes one line, with the time and the tag first when decorated. A file that cannot
-        /// be written is skipped.
+        /// be written is skipped; the first failure goes to the program log, unless this is its
+        /// own logger.
         /// </summary>
         internal void Line(string tag, string text)
         {
@@ -181,7 +211,11 @@ namespace FFMetrics
                 }
                 catch (Exception e)
                 {
-                    System.Diagnostics.Debug.WriteLine("Logger: " + e.Message);
+                    if (!IsErrorLogged && !FFMetrics.Log.IsOwn(this))
+                    {
+                        IsErrorLogged = true;
+                        FFMetrics.Log.Write(LogLevel.ERROR, "Cannot write " + FS + ": " + e.Message);
+                    }
                 }
             }
         }

@@ -120,8 +120,8 @@ namespace FFMetrics
         public bool ManualPlotWindow { get { return Get<bool>(); } set { Set(value); } }
 
         public string ProjectFS { get { return Get<string>(); } set { Set(value); } }
-        public Duration Skip { get { return Get<Duration>(); } set { Set(value); } }
-        public Duration Duration { get { return Get<Duration>(); } set { Set(value); } }
+        public Duration Skip { get { return Get<Duration>(); } set { Set(value); Metrics.ForEach(MetricOutdatedClear); } }
+        public Duration Duration { get { return Get<Duration>(); } set { Set(value); Metrics.ForEach(MetricOutdatedClear); } }
         public string ScalingMethod { get { return Get<string>(); } set { Set(value); } }
         public bool LogFrames { get { return Get<bool>(); } set { Set(value); } }
         public string LogFramesDir { get { return Get<string>(); } set { Set(value); } }
@@ -142,6 +142,13 @@ namespace FFMetrics
             Metrics = metrics;
             Plots = metrics.Select(metric => new MyPlotModel(metric.Name)).ToList();
             Files = new ObservableCollection<FileItem>();
+            foreach (Metric metric in metrics)
+            {
+                metric.PropertyChanged += (sender, e) =>
+                {
+                    if (e.PropertyName == "MetricOptions") MetricOutdatedClear(metric);
+                };
+            }
             FFInfo = new VersionInfo();
             OverallProgress = new OverallProgress();
 
@@ -490,14 +497,34 @@ namespace FFMetrics
             MyPlotModel plot = Plots[metricIndex];
             foreach (FileItem file in Files)
             {
-                file.Data[metricIndex].Clear();
-                file.Values[metricIndex] = null;
-                file.Elapsed[metricIndex] = null;
-                file.MValues[metricIndex].Clear();
-                plot.SerieRemove(file);
+                FileMetricClear(file, metricIndex);
             }
             plot.AxisX.Maximum = double.NaN;
             plot.Redraw();
+        }
+
+        private void FileMetricClear(FileItem file, int metricIndex)
+        {
+            file.Data[metricIndex].Clear();
+            file.Values[metricIndex] = null;
+            file.Elapsed[metricIndex] = null;
+            file.MValues[metricIndex].Clear();
+            Plots[metricIndex].SerieRemove(file);
+        }
+
+        /// <summary>
+        /// Clears the metric's results that were computed with other options than the current
+        /// skip, duration and metric options; results with equal options stay.
+        /// </summary>
+        private void MetricOutdatedClear(Metric metric)
+        {
+            int metricIndex = Metrics.IndexOf(metric);
+            var options = new MetricDataOptions(Skip, Duration, metric.MetricOptions);
+            List<FileItem> outdated = Files.Where(file => file.Data[metricIndex].IsFilled && !file.Data[metricIndex].DataOptions.IsEqualTo(options)).ToList();
+            if (outdated.Count == 0) return;
+            Log.Write(LogLevel.DEBUG, "MainViewModel.MetricOutdatedClear: " + metric.Name + " " + outdated.Count);
+            outdated.ForEach(file => FileMetricClear(file, metricIndex));
+            Plots[metricIndex].Redraw();
         }
 
         public void MetricsClear()
@@ -608,7 +635,8 @@ namespace FFMetrics
 
         /// <summary>
         /// Applies options; null (New project) applies the defaults: no reference or files, every
-        /// available metric enabled. Unset members get the defaults too. The bool is not used.
+        /// available metric enabled. Unset members get the defaults too. A metric that is not
+        /// available is never enabled. The bool is not used.
         /// </summary>
         public void OptionsSet(ProgramOptions options, bool unused)
         {
@@ -620,7 +648,7 @@ namespace FFMetrics
             ProjectFS = options.ProjectFS;
             foreach (Metric metric in Metrics)
             {
-                metric.IsEnabled = options.Metrics == null ? metric.IsAvailable : options.Metrics.Exists(name => name.Equals(metric.Name, StringComparison.OrdinalIgnoreCase));
+                metric.IsEnabled = metric.IsAvailable && (options.Metrics == null || options.Metrics.Exists(name => name.Equals(metric.Name, StringComparison.OrdinalIgnoreCase)));
             }
             if (MetricGetByName("VMAF") is MetricVMAF vmaf)
             {

@@ -106,6 +106,12 @@ namespace FFMetrics
 
             VM = new MainViewModel(metrics);
             DataContext = VM; // Data binding
+            // WPF requeries the commands only on input. IsReady and IsGettingMediaInfo change without
+            // any (and off the UI thread), so the requery is asked for on the UI thread.
+            VM.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == "IsReady" || e.PropertyName == "IsGettingMediaInfo") Dispatcher.BeginInvoke(new Action(VM.RefreshUI));
+            };
 
             InitializeCommands();
         }

@@ -89,7 +89,7 @@ namespace FFMetrics
         }
 
         /// <summary>
-        /// Returns null when the file cannot be read. ProjectFS becomes the path it was read from.
+        /// Throws when the file cannot be read. ProjectFS becomes the path it was read from.
         /// </summary>
         public static ProgramOptions LoadFromFile(string fs)
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace FFMetrics.Tests
@@ -120,8 +121,14 @@ namespace FFMetrics.Tests
             Log.Close();
             Log.Write(LogLevel.ERROR, "after", "close");
             Log.WriteCommand("-i x");
+            // A file that cannot be written is reported once in the program log.
+            string missing = Path.Combine(TestMedia.Dir, "missing", "r.csv");
+            var failing = new Logger(LogLevel.DEBUG, missing, true);
+            failing.Log(new List<string> { "a" });
+            failing.Log(new List<string> { "b" });
             Log.Init(new Logger(LogLevel.ERROR, null, false), null, false);
             string text = File.ReadAllText(log);
+            Assert.Single(Regex.Matches(text, Regex.Escape("[ERROR] Cannot write " + missing + ": ")));
             Assert.DoesNotContain("hidden", text);
             Assert.Contains("[ERROR] after close", text);
             Assert.Contains("ffmpeg -i x", text);

@@ -48,6 +48,7 @@ namespace FFMetrics.Tests
             Wait(vm);
 
             var opened = new MainViewModel(MetricsNew());
+            opened.Metrics.ForEach(metric => metric.IsAvailable = true);
             opened.OptionsSet(ProgramOptions.LoadFromFile(fs), false);
             Wait(opened);
 
@@ -59,8 +60,8 @@ namespace FFMetrics.Tests
             Assert.Equal(1, opened.Skip.Value);
             Assert.Equal("harmonic_mean", ((MetricVMAF)opened.Metrics[2]).Pool.Value);
 
-            // A project file that is not JSON gives null, which OptionsLoad reports as not loaded.
-            Assert.Null(ProgramOptions.LoadFromFile(FileWrite("bad.ffmproj", "{ not json")));
+            // A project file that is not JSON throws its JSON error, which MainWindow.OptionsLoad logs.
+            Assert.ThrowsAny<Newtonsoft.Json.JsonException>(() => ProgramOptions.LoadFromFile(FileWrite("bad.ffmproj", "{ not json")));
         }
 
         [Fact]
@@ -68,8 +69,14 @@ namespace FFMetrics.Tests
         {
             Assert.False(new ArgsOptions(new[] { "FFMetrics.exe" }).IsFilled);
 
+            // As MainWindow.Initialize: the arguments are read before Log.Init, and their warnings reach the log.
+            Log.Init(null, null, false);
             var args = new ArgsOptions(new[] { "FFMetrics.exe", "-run", "-Exit", "-SaveResults", "-AutoSaveResultsFS", "r.csv", "-Skip", "1",
                 "-Metrics", "psnr,VMAF", "-VMAFModel", "vmaf_v0.6.1neg", "-NoSuchOption", TestMedia.Ref, TestMedia.Noisy, TestMedia.Large });
+            string log = Path.Combine(TestMedia.Dir, "args.log");
+            Log.Init(new Logger(LogLevel.INFO, log, false, true), "ffmpeg", false);
+            Log.Init(new Logger(LogLevel.ERROR, null, false), null, false);
+            Assert.Contains("[WARNING] ArgsOptions: unknown option ignored: -NoSuchOption", File.ReadAllText(log));
             Assert.True(args.IsFilled && args.Run && args.Exit && args.SaveResults);
             Assert.Equal("r.csv", args.AutoSaveResultsFS);
             Assert.Equal(new[] { "PSNR", "VMAF" }, args.Metrics);
@@ -82,12 +89,13 @@ namespace FFMetrics.Tests
             var vm = new MainViewModel(MetricsNew());
             var vmaf = (MetricVMAF)vm.Metrics[2];
             vmaf.ModelsSet(new List<VMAFModel>() { new VMAFModel(null, "vmaf_v0.6.1"), new VMAFModel(null, "vmaf_v0.6.1neg") });
+            vm.MetricGetByName("SSIM").IsAvailable = true; // PSNR is named but, as if ffmpeg lacked it, not available
             vm.OptionsSet(options, false);
             Wait(vm);
 
             Assert.Equal(TestMedia.Ref, vm.RefFS);
             Assert.Equal(2, vm.Files.Count);
-            Assert.Equal(new[] { true, false, true }, vm.Metrics.Select(m => m.IsEnabled));
+            Assert.Equal(new[] { false, false, true }, vm.Metrics.Select(m => m.IsEnabled));
             Assert.Equal(1, vm.Skip.Value);
             Assert.Equal("vmaf_v0.6.1neg", vmaf.Model.Name);
         }
@@ -135,13 +143,13 @@ namespace FFMetrics.Tests
             // Listed built-in models are taken without probing ffmpeg.
             Assert.Equal(new[] { "vmaf_4k_v0.6.1", "vmaf_v0.6.1" }, new MetricVMAF(config.Metrics["VMAF"]).ModelsListBuild().Select(m => m.Name));
 
-            // As InitializeProgramConfig: a config that cannot be read leaves the defaults.
+            // As InitializeProgramConfig: the JSON error of a config that cannot be read reaches its catch, and the defaults apply.
             ProgramConfig bad = null;
             try
             {
                 bad = ProgramConfig.LoadFromFile(FileWrite("bad.conf", "{ \"BadFrames\": "));
             }
-            catch (Exception)
+            catch (Newtonsoft.Json.JsonException)
             {
             }
             Assert.Equal(5, (bad ?? new ProgramConfig()).BadFrames.Count);

@@ -167,6 +167,37 @@ namespace FFMetrics.Tests
         }
 
         [Fact]
+        public void OptionsChange_ClearsResultsWithOtherOptions()
+        {
+            var vm = VMGet();
+            vm.FileAdd(TestMedia.Noisy, true);
+            Wait(vm);
+            FileItem file = vm.Files[0];
+            Action<int> fill = index =>
+            {
+                file.Data[index].ItemsSet(new DataDictionary() { { "mean", 85.0 } }, new MetricDataOptions(vm.Skip, vm.Duration, vm.Metrics[index].MetricOptions));
+                vm.FileMetricValueSet(0, index, 85.0, TimeSpan.FromSeconds(1));
+                vm.SerieAddPoint(index, file, 0, 85);
+            };
+            fill(0);
+            fill(2);
+
+            ((MetricVMAF)vm.Metrics[2]).PoolSet("harmonic_mean");
+            Assert.False(file.Data[2].IsFilled);
+            Assert.Null(file.Values[2]);
+            Assert.Null(file.Elapsed[2]);
+            Assert.Empty(vm.Plots[2].Series);
+            Assert.True(file.Data[0].IsFilled);
+            Assert.Equal("85.0000", file.Values[0]);
+            Assert.Single(vm.Plots[0].Series);
+
+            fill(2);
+            vm.Skip = vm.Skips[1];
+            Assert.False(file.Data[0].IsFilled || file.Data[2].IsFilled);
+            Assert.Null(file.Values[0]);
+        }
+
+        [Fact]
         public void Plots_TwoFilesTwoSeries_ExportPngAndSvg()
         {
             var vm = VMGet();
