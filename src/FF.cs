@@ -263,7 +263,7 @@ namespace FFMetrics
                 {
                     // A null line marks the end of a stream. The handle is signalled so cleanup
                     // can wait until all output has been appended.
-                    if(string.IsNullOrEmpty(e.Data))
+                    if(e.Data == null)
                     {
                         stdoutWaitHandle.Set();
                     }
@@ -275,7 +275,7 @@ namespace FFMetrics
                 process.StartInfo.RedirectStandardError = true;
                 process.ErrorDataReceived += (sender, e) =>
                 {
-                    if(string.IsNullOrEmpty(e.Data))
+                    if(e.Data == null)
                     {
                         stderrWaitHandle.Set();
                     }
@@ -291,8 +291,15 @@ namespace FFMetrics
                 {
                     process.Start();
                     started = true;
-                    // Below-normal priority keeps long converter runs from starving the UI.
-                    process.PriorityClass = ProcessPriorityClass.BelowNormal;
+                    // Below-normal priority keeps long converter runs from starving the UI. A
+                    // process that has already exited cannot take it.
+                    try
+                    {
+                        process.PriorityClass = ProcessPriorityClass.BelowNormal;
+                    }
+                    catch(InvalidOperationException)
+                    {
+                    }
                     // Both pipes are read asynchronously. If the child fills a pipe that nobody
                     // reads, it blocks and the run ends up as a timeout.
                     process.BeginOutputReadLine();

@@ -216,12 +216,22 @@ namespace FFMetrics
             VM.BadFramesExtractCmd = new RelayCommand(async param =>
             {
                 // The guard repeats the CanExecute condition. Running is cleared only after the
-                // await, so a second click cannot start a parallel extraction while frames are
-                // still being written.
+                // await, even when it failed, so a second click cannot start a parallel extraction
+                // while frames are still being written.
                 if (!VM.IsReady || BadFramesExtractRunning || !VM.IsFileEnabledWithDataExist()) return;
                 BadFramesExtractRunning = true;
-                await BadFramesExtractAsync();
-                BadFramesExtractRunning = false;
+                try
+                {
+                    await BadFramesExtractAsync();
+                }
+                catch (Exception e)
+                {
+                    Log.Write(LogLevel.ERROR, "Cannot extract bad frames: " + e.Message);
+                }
+                finally
+                {
+                    BadFramesExtractRunning = false;
+                }
             },
             param => VM.IsReady && !BadFramesExtractRunning && VM.IsFileEnabledWithDataExist()
             );
@@ -616,12 +626,17 @@ namespace FFMetrics
             VM.OverallProgress.Init(OverallFramesNum * BadFramesPerItem); // Just allow progress bar move
             VM.OverallProgress.Start();
 
-            await Task.Run(() =>
+            try
             {
-                BadFramesExtract_ProcessAll(Progress);
-            });
-
-            VM.OverallProgress.Stop();
+                await Task.Run(() =>
+                {
+                    BadFramesExtract_ProcessAll(Progress);
+                });
+            }
+            finally
+            {
+                VM.OverallProgress.Stop();
+            }
 
             Log.Write(LogLevel.DEBUG, "BadFramesExtractAsync finished");
         }
@@ -900,9 +915,15 @@ namespace FFMetrics
                 bool AbortFlag = false;
 
                 Exec.Start();
-                // The priority is set right after Start. If the process has already exited, this
-                // throws and the item is reported as an error.
-                Exec.PriorityClass = ProcessPriorityClass.BelowNormal;
+                // The priority is set right after Start. A process that has already exited
+                // cannot take it, and its run goes on as usual.
+                try
+                {
+                    Exec.PriorityClass = ProcessPriorityClass.BelowNormal;
+                }
+                catch (InvalidOperationException)
+                {
+                }
                 // Both streams must be read asynchronously. If one pipe filled up, the external
                 // process would block.
                 Exec.BeginOutputReadLine();
@@ -1426,118 +1447,124 @@ namespace FFMetrics
             }
             Logger logger = new Logger(LogLevel.DEBUG, fs, true);
 
-            var KeysOrdered = new System.Collections.Generic.List<string>() { "MeanA", "MeanH", "Min", "Max", "StdDevP" };
-
-            // The expected column count is 1 + 3 metrics × (3 + 5 keys) + 3 option columns + Frame
-            // + Bitrate + FileSpec + 2 version columns = 32.
-            int ExpectedCap = 1 + (3 * (3 + KeysOrdered.Count)) + 3 + 1 + 1 + 1 + 2;
-            // The header is written only to an empty file. Later saves append rows under the
-            // existing header.
-            if (logger.IsEmpty())
+            try
             {
-                var Fields = new System.Collections.Generic.List<string>(ExpectedCap)
-                {
-                    "DateTime"
-                };
+                var KeysOrdered = new System.Collections.Generic.List<string>() { "MeanA", "MeanH", "Min", "Max", "StdDevP" };
 
-                for (int i = 0; i < 3; i++)
+                // The expected column count is 1 + 3 metrics × (3 + 5 keys) + 3 option columns + Frame
+                // + Bitrate + FileSpec + 2 version columns = 32.
+                int ExpectedCap = 1 + (3 * (3 + KeysOrdered.Count)) + 3 + 1 + 1 + 1 + 2;
+                // The header is written only to an empty file. Later saves append rows under the
+                // existing header.
+                if (logger.IsEmpty())
                 {
-                    if (i < VM.Metrics.Count)
+                    var Fields = new System.Collections.Generic.List<string>(ExpectedCap)
                     {
-                        var MetricName = VM.Metrics[i].Name;
-                        Fields.Add(MetricName + "-DateTime");
-                        Fields.Add(MetricName + "-Value");
-                        foreach (var KeyName in KeysOrdered)
+                        "DateTime"
+                    };
+
+                    for (int i = 0; i < 3; i++)
+                    {
+                        if (i < VM.Metrics.Count)
                         {
-                            Fields.Add(MetricName + "-" + KeyName);
+                            var MetricName = VM.Metrics[i].Name;
+                            Fields.Add(MetricName + "-DateTime");
+                            Fields.Add(MetricName + "-Value");
+                            foreach (var KeyName in KeysOrdered)
+                            {
+                                Fields.Add(MetricName + "-" + KeyName);
+                            }
+                        }
+                        else
+                        {
+                            // Padding for a missing metric adds only 6 cells, while a present metric
+                            // adds 7. The header and the row padding differ in width.
+                            Fields.Add("");
+                            foreach (var _ in KeysOrdered)
+                            {
+                                Fields.Add("");
+                            }
                         }
                     }
-                    else
+
+                    // This assumes at least three metrics, which the constructor always creates.
+                    for (int i = 0; i < 3; i++)
                     {
-                        // Padding for a missing metric adds only 6 cells, while a present metric
-                        // adds 7. The header and the row padding differ in width.
-                        Fields.Add("");
-                        foreach (var _ in KeysOrdered)
+                        Fields.Add(VM.Metrics[i].Name + "-Options");
+                    }
+
+                    Fields.Add("Frame");
+                    Fields.Add("Bitrate");
+                    Fields.Add("FileSpec");
+
+                    if (withVersions)
+                    {
+                        Fields.Add("FFMetrics");
+                        Fields.Add("FFMpeg");
+                    }
+
+                    logger.Log(Fields, '\t', false);
+                }
+
+                var FFMetricsVerData = ProgramInfo.Version;
+                var FFMpegVerData = VM.FFInfo.Version;
+
+                for (int fileIndex = 0; fileIndex < VM.Files.Count; fileIndex++)
+                {
+                    var file = VM.FileGet(fileIndex);
+                    if (!file.IsExistsAndEnabled) continue;
+
+                    var Fields = new System.Collections.Generic.List<string>(ExpectedCap);
+                    for (int metricIndex = 0; metricIndex < 3; metricIndex++)
+                    {
+                        if (metricIndex < VM.Metrics.Count)
+                        {
+                            MetricData data = file.Data[metricIndex];
+                            // Dates use a fixed format and numbers use invariant culture, so the
+                            // tab-separated output does not depend on the system locale.
+                            Fields.Add(data.IsFilled ? data.DT?.ToString("yyyy-MM-dd HH:mm:ss") : "");
+                            Fields.Add(VM.Metrics[metricIndex].DataValueGet(data)?.ToString(CultureInfo.InvariantCulture));
+
+                            var item = file.MValues[metricIndex];
+                            foreach (var KeyName in KeysOrdered)
+                            {
+                                Fields.Add(Helpers.GetPropertyValue<double?>(item, KeyName)?.ToString("0.000000", CultureInfo.InvariantCulture));
+                            }
+                        }
+                        else
                         {
                             Fields.Add("");
-                        }
-                    }
-                }
-
-                // This assumes at least three metrics, which the constructor always creates.
-                for (int i = 0; i < 3; i++)
-                {
-                    Fields.Add(VM.Metrics[i].Name + "-Options");
-                }
-
-                Fields.Add("Frame");
-                Fields.Add("Bitrate");
-                Fields.Add("FileSpec");
-
-                if (withVersions)
-                {
-                    Fields.Add("FFMetrics");
-                    Fields.Add("FFMpeg");
-                }
-
-                logger.Log(Fields, '\t', false);
-            }
-
-            var FFMetricsVerData = ProgramInfo.Version;
-            var FFMpegVerData = VM.FFInfo.Version;
-
-            for (int fileIndex = 0; fileIndex < VM.Files.Count; fileIndex++)
-            {
-                var file = VM.FileGet(fileIndex);
-                if (!file.IsExistsAndEnabled) continue;
-
-                var Fields = new System.Collections.Generic.List<string>(ExpectedCap);
-                for (int metricIndex = 0; metricIndex < 3; metricIndex++)
-                {
-                    if (metricIndex < VM.Metrics.Count)
-                    {
-                        MetricData data = file.Data[metricIndex];
-                        // Dates use a fixed format and numbers use invariant culture, so the
-                        // tab-separated output does not depend on the system locale.
-                        Fields.Add(data.IsFilled ? data.DT?.ToString("yyyy-MM-dd HH:mm:ss") : "");
-                        Fields.Add(VM.Metrics[metricIndex].DataValueGet(data)?.ToString(CultureInfo.InvariantCulture));
-
-                        var item = file.MValues[metricIndex];
-                        foreach (var KeyName in KeysOrdered)
-                        {
-                            Fields.Add(Helpers.GetPropertyValue<double?>(item, KeyName)?.ToString("0.000000", CultureInfo.InvariantCulture));
-                        }
-                    }
-                    else
-                    {
-                        Fields.Add("");
-                        Fields.Add("");
-
-                        foreach (var KeyName in KeysOrdered)
-                        {
                             Fields.Add("");
+
+                            foreach (var KeyName in KeysOrdered)
+                            {
+                                Fields.Add("");
+                            }
                         }
                     }
+
+                    for (int i = 0; i < 3; i++)
+                    {
+                        Fields.Add(file.Data[i]?.DataOptions?.ToString());
+                    }
+
+                    Fields.Add(file.MediaInfo?.Video0?.ToString((VideoStreamToStringMode?)null));
+                    Fields.Add(file.MediaInfo?.BitRate?.Value.ToString());
+                    Fields.Add(file.FS);
+
+                    if (withVersions)
+                    {
+                        Fields.Add(FFMetricsVerData);
+                        Fields.Add(FFMpegVerData);
+                    }
+
+                    logger.Log(Fields);
                 }
-
-                for (int i = 0; i < 3; i++)
-                {
-                    Fields.Add(file.Data[i]?.DataOptions?.ToString());
-                }
-
-                Fields.Add(file.MediaInfo?.Video0?.ToString((VideoStreamToStringMode?)null));
-                Fields.Add(file.MediaInfo?.BitRate?.Value.ToString());
-                Fields.Add(file.FS);
-
-                if (withVersions)
-                {
-                    Fields.Add(FFMetricsVerData);
-                    Fields.Add(FFMpegVerData);
-                }
-
-                logger.Log(Fields);
             }
-            logger.Close();
+            finally
+            {
+                logger.Close();
+            }
         }
 
         private void Control_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -86,8 +86,8 @@ namespace FFMetrics
                     // The field-type suffix is added only after a resolution or frame rate, e.g.
                     // "1920x1080-25" followed by the suffix.
                     s.Append(Format.ToString(VideoStreamFormatToStringMode.FIELD_TYPE));
+                    a.Add(s.ToString());
                 }
-                a.Add(s.ToString());
 
                 if (Format != null)
                 {

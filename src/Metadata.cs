@@ -101,9 +101,10 @@ namespace FFMetrics
                 Match match = DurationTrimRegex.Match(value);
                 if (match.Success)
                 {
-                    // Keeps five fraction digits, e.g. "00:01:23.456789000" becomes
+                    // Keeps at most five fraction digits, e.g. "00:01:23.456789000" becomes
                     // "00:01:23.45678". TimeSpan.Parse accepts at most seven.
-                    return TimeSpan.Parse(match.Groups[1].Value + "." + match.Groups[2].Value.Substring(0, 5), System.Globalization.CultureInfo.InvariantCulture);
+                    string fraction = match.Groups[2].Value;
+                    return TimeSpan.Parse(match.Groups[1].Value + "." + fraction.Substring(0, Math.Min(5, fraction.Length)), System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
 

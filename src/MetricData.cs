@@ -54,6 +54,7 @@ namespace FFMetrics
             LogFS = logFS;
             LineNo = 0;
             JSON = null;
+            StdErrLines.Clear();
             // Runs after LogFS is assigned, so it deletes any leftover log at the new path, not
             // the old one.
             LogDelete();

@@ -47,6 +47,10 @@ namespace FFMetrics.Tests
             Assert.Equal(44100, Assert.Single(info.AudioStreams).Frequency.Value);
             Assert.Equal("320x240-25p, yuv420p(progressive)", info.Video0.ToString((VideoStreamToStringMode?)null));
             Assert.Equal("240p, " + info.Video0.BitRate.ToString(' '), info.Video0.ToString(VideoStreamToStringMode.SHORT));
+            // A stream tag DURATION with fewer than five fraction digits.
+            var tags = new Metadata("      NUMBER_OF_BYTES : 1000000\n      DURATION        : 00:00:10.00\n");
+            Assert.Equal(TimeSpan.FromSeconds(10), tags.Duration);
+            Assert.Equal(800, tags.BitRate.Value);
 
             // Interlaced frames in a stream flagged progressive: idet wins.
             string interlaced = TestMedia.Make("interlaced.mp4", "-f lavfi -i mandelbrot=size=320x240:rate=50 -t 2 -vf tinterlace=interleave_top -pix_fmt yuv420p -c:v libx264");

@@ -124,8 +124,12 @@ namespace FFMetrics.Tests
             string fs = Path.Combine(TestMedia.Dir, "bad.mp4");
             File.WriteAllText(fs, "not a video");
 
-            var e = Assert.Throws<InvalidOperationException>(() => Run(new MetricPSNR(null), TestMedia.FileGet(fs), TestMedia.FileGet(TestMedia.Ref)));
+            FileItem file = TestMedia.FileGet(fs);
+            var e = Assert.Throws<InvalidOperationException>(() => Run(new MetricPSNR(null), file, TestMedia.FileGet(TestMedia.Ref)));
             Assert.Contains("Invalid data found", e.Message);
+            // A retry of the same file shows only its own run's messages.
+            var retry = Assert.Throws<InvalidOperationException>(() => Run(new MetricPSNR(null), file, TestMedia.FileGet(TestMedia.Ref)));
+            Assert.Equal(e.Message.Split('\n').Length, retry.Message.Split('\n').Length);
         }
 
         [Fact]
