@@ -94,7 +94,19 @@ namespace FFMetrics
 
         public virtual string LavfiParamsGet(FileItem mainFile, FileItem refFile, string logFS, string scalingMethod = null, int skip = 0, int duration = 0)
         {
-            var confParams = new Dictionary<string, string>
+            var confParams = LavfiFileParamsGet(mainFile, refFile, scalingMethod, skip, duration);
+
+            var filter = Helpers.Subst(LAVFI, new Dictionary<string, string> { { "filter", Filter } }, SubstType.NONE);
+
+            return Helpers.Subst(filter, confParams, SubstType.LAVFI);
+        }
+
+        /// <summary>
+        /// The per-file pieces of the filter graph, by placeholder name.
+        /// </summary>
+        protected Dictionary<string, string> LavfiFileParamsGet(FileItem mainFile, FileItem refFile, string scalingMethod, int skip, int duration)
+        {
+            return new Dictionary<string, string>
             {
                 { "ref-trim", LavfiFileOptionGetTrim(refFile, skip, duration) },
                 { "ref-settb", LavfiFileOptionGetSettb(refFile) },
@@ -109,13 +121,11 @@ namespace FFMetrics
                 { "main-setrange", LavfiFileOptionGetSetrange(mainFile) },
                 { "main-format", LavfiFileOptionGetFormat(mainFile) },
 
+                // Deprecated
                 { "ref", LavfiFileOptionsGet(refFile, null, null, skip, duration) },
+                // Deprecated
                 { "main", LavfiFileOptionsGet(mainFile, refFile, scalingMethod, skip, duration) },
             };
-
-            var filter = Helpers.Subst(LAVFI, new Dictionary<string, string> { { "filter", Filter } }, SubstType.NONE);
-
-            return Helpers.Subst(filter, confParams, SubstType.LAVFI);
         }
 
         // Each piece is "null" (the pass-through filter) where nothing is to be done.

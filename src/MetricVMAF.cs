@@ -405,26 +405,7 @@ namespace FFMetrics
             };
 
             var confOptions = config.ToDictionary();
-            var confParams = new Dictionary<string, string>
-            {
-                { "ref-trim", LavfiFileOptionGetTrim(refFile, skip, duration) },
-                { "ref-settb", LavfiFileOptionGetSettb(refFile) },
-                { "ref-setpts", LavfiFileOptionGetSetpts(refFile) },
-                { "ref-setrange", LavfiFileOptionGetSetrange(refFile) },
-                { "ref-format", LavfiFileOptionGetFormat(refFile) },
-
-                { "main-trim", LavfiFileOptionGetTrim(mainFile, skip, duration) },
-                { "main-settb", LavfiFileOptionGetSettb(mainFile) },
-                { "main-setpts", LavfiFileOptionGetSetpts(mainFile) },
-                { "main-scale", LavfiFileOptionGetScale(mainFile, refFile, scalingMethod) },
-                { "main-setrange", LavfiFileOptionGetSetrange(mainFile) },
-                { "main-format", LavfiFileOptionGetFormat(mainFile) },
-
-                // Deprecated
-                { "ref", LavfiFileOptionsGet(refFile, null, null, skip, duration) },
-                // Deprecated
-                { "main", LavfiFileOptionsGet(mainFile, refFile, scalingMethod, skip, duration) },
-            };
+            var confParams = LavfiFileParamsGet(mainFile, refFile, scalingMethod, skip, duration);
 
             // Library options and per-file filter pieces share one substitution dictionary, so a
             // duplicate key would make AddRange clash.
