@@ -174,7 +174,7 @@ namespace FFMetrics
             string streams = match.Groups[4].Value;
             foreach(Match m in MediaInfoStreamsRegex.Matches(streams))
             {
-                string   id = m.Groups[1].Value.ToString() + ":" + m.Groups[2].Value.ToString();
+                string   id = m.Groups[1].Value + ":" + m.Groups[2].Value;
                 string   tn = m.Groups[3].Value;
                 string   tp = m.Groups[4].Value;
                 string   sf = m.Groups[5].Value;
@@ -215,11 +215,10 @@ namespace FFMetrics
                 if(streamIndex < info.VideoStreams.Count)
                 {
                     FrameTypeDetection detection = new FrameTypeDetection();
-                            string text2 = gi.Groups[3].Value;
-                            foreach(Match match2 in MediaInfoInterlaceWeightsRegex.Matches(text2))
-                            {
-                                detection.Set(match2.Groups[1].Value, int.Parse(match2.Groups[2].Value));
-                            }
+                    foreach(Match weight in MediaInfoInterlaceWeightsRegex.Matches(gi.Groups[3].Value))
+                    {
+                        detection.Set(weight.Groups[1].Value, int.Parse(weight.Groups[2].Value));
+                    }
                     bool? isProgressive = detection.IsProgressive();
                     // When detection cannot decide, it returns null and the earlier
                     // ProgressiveIDET value is left unchanged.

@@ -56,7 +56,7 @@ namespace FFMetrics
                     BitRate = new BitRate()
                     {
                         Unit = "kb/s",
-                        Value = (int)Math.Ceiling((double)Size.Value / 1000 / Duration.Value.TotalSeconds * 8),
+                        Value = (int)Math.Ceiling(Size.Value / 1000 / Duration.Value.TotalSeconds * 8),
                     };
                 }
             }

@@ -1,4 +1,3 @@
-using FFMetrics;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

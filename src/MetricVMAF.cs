@@ -141,7 +141,7 @@ namespace FFMetrics
             // 1080 lines does not. Models without MinHeight are never picked here.
             foreach (VMAFModel el in Models)
             {
-                if (el.MinHeight != null && height > (int)el.MinHeight)
+                if (el.MinHeight != null && height > el.MinHeight)
                 {
                     // Ties keep the earlier model in list order, because an equal MinHeight is
                     // skipped.
@@ -494,8 +494,7 @@ namespace FFMetrics
             // calling either first is fine.
             if (data.JSON == null && data.IsLogExists)
             {
-                var json = Json.FileRead<JSON_FFVMAF_Data>(data.LogFS);
-                data.JSON = json;
+                data.JSON = Json.FileRead<JSON_FFVMAF_Data>(data.LogFS);
             }
         }
     }
