@@ -117,7 +117,7 @@ namespace FFMetrics
         }
 
         #endregion
-        #region VODs and methods
+        #region Overrides
 
         protected override void OnClosing(CancelEventArgs e)
         {
@@ -354,25 +354,25 @@ namespace FFMetrics
             },
             param => VM.IsReady && VM.MetricIsFilled(VM.SelectedMetricTabIndex)
             );
-            VM.PlotExportToFileCmd = new RelayCommand(new Action<object>((object param) =>
+            VM.PlotExportToFileCmd = new RelayCommand(param =>
             {
                 if (!VM.IsReady || !VM.MetricIsFilled(VM.SelectedMetricTabIndex)) return;
                 // The default file name comes from the active metric tab with a png extension. The
                 // dialog itself allows svg.
                 ImageFileSaveDialog("Save Image", VM.MetricExport, VM.MetricFNGet(VM.SelectedMetricTabIndex, "png"));
-            }),
+            },
             param => VM.IsReady && VM.MetricIsFilled(VM.SelectedMetricTabIndex)
             );
-            VM.PlotsWindowCloseCmd = new RelayCommand(new Action<object>((object param) =>
+            VM.PlotsWindowCloseCmd = new RelayCommand(param =>
             {
                 VM.IsShowPlotsWindow = false;
-            }),
+            },
             param => VM.IsShowPlotsWindow
             );
-            VM.PlotsWindowToggleCmd = new RelayCommand(new Action<object>((object param) =>
+            VM.PlotsWindowToggleCmd = new RelayCommand(param =>
             {
                 VM.IsShowPlotsWindow = !VM.IsShowPlotsWindow;
-            }),
+            },
             param => true
             );
             VM.ProjectNewCmd = new RelayCommand(param =>
@@ -612,7 +612,6 @@ namespace FFMetrics
                 if (!file.IsExistsAndEnabled) continue;
                 for (int metricIndex = 0; metricIndex < VM.Metrics.Count; metricIndex++)
                 {
-                    Metric metric = VM.Metrics[metricIndex];
                     if (file.Data[metricIndex].IsFilled)
                     {
                         ++OverallFramesNum;
@@ -1006,9 +1005,6 @@ namespace FFMetrics
                     {
                         data.ItemsSet(valueDictionary, new MetricDataOptions(VM.Skip, VM.Duration, metric.MetricOptions));
                     }
-
-                    // Elapsed is not used here. The per-item time is measured on the UI side.
-                    var Elapsed = Process.GetCurrentProcess().TotalProcessorTime;
 
                     ExecBW_ReportProgress(metricIndex, fileIndex, BW_Action.FILE_FINISHED);
                 }
@@ -1452,7 +1448,7 @@ namespace FFMetrics
                 var KeysOrdered = new System.Collections.Generic.List<string>() { "MeanA", "MeanH", "Min", "Max", "StdDevP" };
 
                 // The expected column count is 1 + 3 metrics × (3 + 5 keys) + 3 option columns + Frame
-                // + Bitrate + FileSpec + 2 version columns = 32.
+                // + Bitrate + FileSpec + 2 version columns = 33.
                 int ExpectedCap = 1 + (3 * (3 + KeysOrdered.Count)) + 3 + 1 + 1 + 1 + 2;
                 // The header is written only to an empty file. Later saves append rows under the
                 // existing header.
@@ -1602,7 +1598,7 @@ namespace FFMetrics
 
                 // The drag source index is the list's selected index, not the index of the item
                 // under the mouse.
-                dragFileIndex = listviewFiles.SelectedIndex; // index;
+                dragFileIndex = listviewFiles.SelectedIndex;
 
                 DataObject dragData = new DataObject("FileItem", lviData);
                 try
@@ -1679,7 +1675,7 @@ namespace FFMetrics
                 if (e.Data.GetDataPresent("FileItem"))
                 {
                     if (dragFileIndex == null) return;
-                    int dragIndex = dragFileIndex.Value; ;
+                    int dragIndex = dragFileIndex.Value;
                     dragFileIndex = null;
 
                     ListViewItem lvi = Helpers.FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource);
